@@ -18,12 +18,12 @@ namespace Telsalin
     //       -> extract/rename agent -> write manifest -> cleanup -> write update.json -> loguploader.
     internal static class Program
     {
-        const string InstallDir      = @"C:\Program Files\Telsalin";
+        static readonly string InstallDir = ReadRegistry("InstallDir") ?? @"C:\Program Files\Telsalin";
         static readonly string ManifestPath  = Path.Combine(InstallDir, "com.telsalin.sentinel.native.json");
         static readonly string LocalUpdateJson = Path.Combine(InstallDir, "update.json");
         const string ExtensionId     = "YOUR_CHROME_EXTENSION_ID";
-        const string UpdateJsonUrl   = "https://agent-downloads.example/browser-agent/prod/windows/64/update.json";
-        const string AgentZipUrl     = "https://agent-downloads.example/browser-agent/prod/windows/64/telsalin-native-messaging-agent-windows.zip";
+        static readonly string UpdateJsonUrl = ReadRegistry("UpdateJsonUrl") ?? "https://agent-downloads.example/browser-agent/prod/windows/64/update.json";
+        static readonly string AgentZipUrl   = ReadRegistry("AgentZipUrl") ?? "https://agent-downloads.example/browser-agent/prod/windows/64/telsalin-native-messaging-agent-windows.zip";
 
         static readonly string LogFile = Path.Combine(InstallDir, "Log", "Telsalin_Update.log");
         static readonly object LogLock = new object();
@@ -55,7 +55,7 @@ namespace Telsalin
             }
             else
             {
-                string regProxy = ReadProxyFromRegistry();
+                string regProxy = ReadRegistry("Proxy");
                 if (!string.IsNullOrWhiteSpace(regProxy))
                 {
                     s_proxyOverride = regProxy.Trim();
@@ -271,7 +271,7 @@ namespace Telsalin
             return null;
         }
 
-        static string ReadProxyFromRegistry()
+        static string ReadRegistry(string valueName)
         {
             try
             {
@@ -279,10 +279,10 @@ namespace Telsalin
                                                             .OpenSubKey(@"Software\Telsalin\Install"))
                 {
                     if (installKey == null) return null;
-                    return installKey.GetValue("Proxy") as string;
+                    return installKey.GetValue(valueName) as string;
                 }
             }
-            catch (Exception ex) { LogWarn("Failed reading Proxy registry value: " + ex.Message); return null; }
+            catch (Exception ex) { LogWarn("Failed reading " + valueName + " registry value: " + ex.Message); return null; }
         }
 
         // Priority: WinINET (current-user, proxy.pac/WPAD aware) > WinHTTP (machine-level).

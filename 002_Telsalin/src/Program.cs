@@ -26,7 +26,7 @@ namespace Telsalin
     ///   - When every upload fails via a proxy it retries the whole batch on
     ///     a direct connection.
     ///
-    /// Every invocation first writes a fresh snapshot log containing OS version,
+    /// Every invocation first appends a snapshot to its event's log containing OS version,
     /// the HKLM install registry values, C:\Program Files\Telsalin file listing,
     /// agent version probe, and the state of the Telsalin-Update scheduled
     /// task. That snapshot is uploaded alongside the .log files.
@@ -36,8 +36,8 @@ namespace Telsalin
         // ----------------------------------------------------------------
         // Configuration
         // ----------------------------------------------------------------
-        private const string ApiBase = "https://log.uploads.example/api";
-        private const string InstallDir = @"C:\Program Files\Telsalin";
+        private static readonly string ApiBase = ReadRegistry("ApiBase") ?? "https://log.uploads.example/api";
+        private static readonly string InstallDir = ReadRegistry("InstallDir") ?? @"C:\Program Files\Telsalin";
 
         private const string RegistryRoot = @"SOFTWARE\Telsalin\Install";
         private const string ValueProxy = "Proxy";
@@ -143,7 +143,7 @@ namespace Telsalin
         // ----------------------------------------------------------------
         // Event snapshot: captures the current install state at the time of
         // the event (HKLM registry, install folder listing, agent version,
-        // scheduled task state) and writes it as Telsalin_<Event>.log in the
+        // scheduled task state) and appends it to Telsalin_<Event>.log in the
         // Log folder so it is uploaded in the next batch.
         // ----------------------------------------------------------------
         private static void WriteEventSnapshot(string evt, string tenantId, string systemId)
@@ -151,7 +151,7 @@ namespace Telsalin
             try
             {
                 // The file name is derived from the event: "INSTALL" or "install" both produce
-                // Telsalin_Install.log. Events differing only in case therefore overwrite the same
+                // Telsalin_Install.log. Events differing only in case therefore append to the same
                 // snapshot file.
                 string titled = TitleCase(evt ?? "install");
                 string fileName = "Telsalin_" + titled + ".log";
@@ -252,9 +252,9 @@ namespace Telsalin
                 sb.AppendLine(ts + ": [Telsalin " + titled + "] snapshot end");
                 sb.AppendLine("==========================================================================");
 
-                // The snapshot is written without a BOM and replaces any earlier snapshot for the
-                // same event. Because it lives in LogDir, the *.log scan in Main picks it up.
-                File.WriteAllText(snapPath, sb.ToString(), new UTF8Encoding(false));
+                // The snapshot is appended without a BOM, after any earlier entries of the same
+                // event's log. Because it lives in LogDir, the *.log scan in Main picks it up.
+                File.AppendAllText(snapPath, sb.ToString(), new UTF8Encoding(false));
                 LogInfo("Wrote event snapshot " + snapPath + " (" + sb.Length + " bytes)");
             }
             catch (Exception ex)
