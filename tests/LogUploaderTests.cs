@@ -9,8 +9,7 @@ public class LogUploaderTests
     {
         using var m = new Machine();
         m.Serve("{}");
-        File.Copy(Path.Combine(Machine.AgentDir, "telsalin-native-messaging-agent.exe"),
-                  Path.Combine(m.Install, "telsalin-native-messaging-agent-1.2.0.exe"));
+        File.Copy(Machine.AgentExe, Path.Combine(m.Install, "telsalin-native-messaging-agent-1.2.0.exe"));
         Directory.CreateDirectory(Path.Combine(m.Install, "Log"));
         File.WriteAllText(Path.Combine(m.Install, "Log", "Telsalin_Agent.log"), "agent line\n");
         File.WriteAllText(Path.Combine(m.Install, "Log", "Telsalin_Install.log"), "installer line\n");

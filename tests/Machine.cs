@@ -14,6 +14,7 @@ sealed class Machine : IDisposable
     static readonly string Configuration = new DirectoryInfo(Output).Parent!.Name;
     public static readonly string Updater = Built("001_Telsalin", "net48/updater.exe");
     public static readonly string AgentDir = Built("stubs/Agent", "net48");
+    public static readonly string AgentExe = Path.Combine(AgentDir, "telsalin-native-messaging-agent.exe");
     public static readonly string AgentZip = Built("stubs/Agent", "telsalin-native-messaging-agent-windows.zip");
     public const string Unresolvable = "http://updates.telsalin.invalid";
 
@@ -23,7 +24,8 @@ sealed class Machine : IDisposable
     public string Manifest => Path.Combine(Install, "com.telsalin.sentinel.native.json");
     public string Uploader => Path.Combine(Install, "loguploader.exe");
     public string ServedZip => Path.Combine(ServerDir, "telsalin-native-messaging-agent-windows.zip");
-    public readonly string Url = "http://127.0.0.1:" + FreePort();
+    readonly int port = FreePort();
+    public string Url => "http://127.0.0.1:" + port;
     public readonly Dictionary<string, string> Registry;
     public string? HttpProxy;
     Process? server;
@@ -63,7 +65,7 @@ sealed class Machine : IDisposable
         server = Process.Start("dotnet", [Built("stubs/Server", "net10.0/Server.dll"), ServerDir, "--urls", Url]);
         for (var until = DateTime.Now.AddSeconds(20); ; Thread.Sleep(100))
         {
-            try { new TcpClient("127.0.0.1", new Uri(Url).Port).Dispose(); return; }
+            try { new TcpClient("127.0.0.1", port).Dispose(); return; }
             catch (SocketException) when (DateTime.Now < until) { }
         }
     }

@@ -36,7 +36,7 @@ public class UpdaterTests
         using var m = new Machine();
         m.Serve("{\"version\":\"1.2\"}");
         string agent = Path.Combine(m.Install, "telsalin-native-messaging-agent-1.2.0.exe");
-        File.Copy(Path.Combine(Machine.AgentDir, "telsalin-native-messaging-agent.exe"), agent);
+        File.Copy(Machine.AgentExe, agent);
         m.Register(agent);
 
         m.Run(Machine.Updater);
