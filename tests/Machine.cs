@@ -73,6 +73,17 @@ sealed class Machine : IDisposable
     // Writes a manifest that names this agent, as an install leaves it.
     public void Register(string agent) => File.WriteAllText(Manifest, "{ \"path\": \"" + agent + "\" }");
 
+    // Installs and registers an agent that answers this version to -v.
+    [System.Runtime.Versioning.UnsupportedOSPlatform("windows")]
+    public string InstallAgent(string version)
+    {
+        string agent = Path.Combine(Install, "telsalin-native-messaging-agent-" + version + ".exe");
+        File.WriteAllText(agent, "#!/bin/sh\necho " + version + "\n");
+        File.SetUnixFileMode(agent, UnixFileMode.UserRead | UnixFileMode.UserWrite | UnixFileMode.UserExecute);
+        Register(agent);
+        return agent;
+    }
+
     // Starts a program under mono, as the scheduled task or the installer does, and waits for it.
     public void Run(string exe, params string[] args)
     {

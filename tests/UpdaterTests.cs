@@ -60,13 +60,17 @@ public class UpdaterTests
         Assert.False(File.Exists(m.Manifest));
     }
 
+    // The older agent, moved aside before the download, is moved back.
     [Theory]
     [InlineData(false, "Download agent ZIP failed")]
     [InlineData(true, "No telsalin-native-messaging-agent*.exe found in extracted ZIP.")]
-    public void AFailedDownloadOrAZipWithoutTheAgentWritesNoManifest(bool zipWithoutAgent, string error)
+    [System.Runtime.Versioning.UnsupportedOSPlatform("windows")]
+    public void AFailedDownloadOrAZipWithoutTheAgentKeepsTheInstalledAgent(bool zipWithoutAgent, string error)
     {
         using var m = new Machine();
         m.Serve("{\"version\":\"1.2.0\"}", agentZip: false);
+        string old = m.InstallAgent("1.0.0");
+        string manifest = File.ReadAllText(m.Manifest);
         if (zipWithoutAgent)
         {
             using ZipArchive zip = ZipFile.Open(m.ServedZip, ZipArchiveMode.Create);
@@ -77,7 +81,8 @@ public class UpdaterTests
         m.Run(Machine.Updater);
 
         Assert.Contains(error, m.UpdaterLog);
-        Assert.False(File.Exists(m.Manifest));
+        Assert.Equal(manifest, File.ReadAllText(m.Manifest));
+        Assert.Equal([old], Directory.GetFiles(m.Install, "telsalin-native-messaging-agent-*"));
         Assert.Empty(Directory.GetFiles(m.Install, "*.zip"));
         Assert.Empty(Directory.GetDirectories(m.Install, "temp_extract_*"));
     }
@@ -91,10 +96,7 @@ public class UpdaterTests
         using var m = new Machine();
         m.Serve("{\"version\":\"1.2.0\"}", agentZip: false);
         ZipFile.CreateFromDirectory(Machine.AgentDir, m.ServedZip, CompressionLevel.Fastest, includeBaseDirectory: true);
-        string old = Path.Combine(m.Install, "telsalin-native-messaging-agent-1.0.0.exe");
-        File.WriteAllText(old, "#!/bin/sh\necho 1.0.0\n");
-        File.SetUnixFileMode(old, UnixFileMode.UserRead | UnixFileMode.UserWrite | UnixFileMode.UserExecute);
-        m.Register(old);
+        m.InstallAgent("1.0.0");
         File.WriteAllText(Path.Combine(m.Install, "telsalin-native-messaging-agent-0.9.0.exe"), "");
         Directory.CreateDirectory(Path.Combine(m.Install, "backup_old"));
 

@@ -97,18 +97,25 @@ namespace Telsalin
                 StopRunningAgents();
 
                 // Pre-rename the current agent EXE so the new one doesn't conflict.
-                PreRenameRunningAgent();
+                string currentAgent;
+                string backup = PreRenameRunningAgent(out currentAgent);
 
                 // ---------- 4. Download ZIP ----------
                 string zipPath = DownloadAgentZip(remoteVersion);
                 if (zipPath == null)
+                {
+                    RestoreAgent(backup, currentAgent);
                     return 0;
+                }
 
                 // ---------- 5+6+7. Extract, stage, remove temp ----------
                 string newAgentPath = ExtractAndStage(zipPath, remoteVersion);
                 SafeDelete(zipPath);
                 if (newAgentPath == null)
+                {
+                    RestoreAgent(backup, currentAgent);
                     return 0;
+                }
 
                 // ---------- 8. Write native messaging manifest ----------
                 WriteManifest(newAgentPath);
@@ -418,14 +425,17 @@ namespace Telsalin
                 using (var p = Process.Start(psi))
                 {
                     if (p == null) return null;
-                    string output = p.StandardOutput.ReadToEnd();
-                    p.StandardError.ReadToEnd();
+                    // Both streams are read in the background, so the 5 s limit holds even when
+                    // the agent keeps its output open.
+                    var stdout = p.StandardOutput.ReadToEndAsync();
+                    p.StandardError.ReadToEndAsync();
                     if (!p.WaitForExit(5000))
                     {
                         try { p.Kill(); } catch { }
                         LogWarn("Agent -v timed out for " + agentPath);
                         return null;
                     }
+                    string output = stdout.Result;
                     if (string.IsNullOrWhiteSpace(output)) return null;
                     foreach (var line in output.Split(new[] { '\r', '\n' }, StringSplitOptions.RemoveEmptyEntries))
                     {
@@ -506,22 +516,34 @@ namespace Telsalin
 
         // Move the currently-registered agent aside BEFORE downloading, so the
         // ZIP extraction can use the canonical file name without conflicts.
-        static void PreRenameRunningAgent()
+        // Returns the backup path (null when nothing was moved) and the agent's own path.
+        static string PreRenameRunningAgent(out string cur)
         {
+            cur = null;
             try
             {
-                if (!File.Exists(ManifestPath)) return;
+                if (!File.Exists(ManifestPath)) return null;
                 Match m = Regex.Match(File.ReadAllText(ManifestPath), "\"path\"\\s*:\\s*\"([^\"]+)\"");
-                if (!m.Success) return;
-                string cur = Regex.Unescape(m.Groups[1].Value);
-                if (!File.Exists(cur)) return;
+                if (!m.Success) return null;
+                cur = Regex.Unescape(m.Groups[1].Value);
+                if (!File.Exists(cur)) return null;
 
                 string ts = DateTime.Now.ToString("yyyyMMdd_HHmmss", CultureInfo.InvariantCulture);
                 string backup = cur + ".old_" + ts;
-                try { File.Move(cur, backup); Log("Pre-renamed running agent to " + backup); }
+                try { File.Move(cur, backup); Log("Pre-renamed running agent to " + backup); return backup; }
                 catch (Exception ex) { LogWarn("Pre-rename failed (continuing): " + ex.Message); }
             }
             catch (Exception ex) { LogError("PreRename error: " + ex.Message); }
+            return null;
+        }
+
+        // Move the pre-renamed agent back when the update stops before the new one
+        // is staged, so the manifest still names an existing agent.
+        static void RestoreAgent(string backup, string cur)
+        {
+            if (backup == null) return;
+            try { File.Move(backup, cur); Log("Restored agent " + cur); }
+            catch (Exception ex) { LogError("Restoring agent " + backup + " failed: " + ex.Message); }
         }
 
         static string DownloadAgentZip(string version)

@@ -286,21 +286,19 @@ namespace Telsalin
             using (Process p = Process.Start(psi))
             {
                 if (p == null) return null;
-                string stdout = p.StandardOutput.ReadToEnd();
-                // Standard error is read to the end but discarded, so a child that writes a lot to
-                // it cannot fill the pipe and stall. Standard output is read first and fully,
-                // which means a child that never closes its output blocks here before the 5 second
-                // wait even starts.
-                p.StandardError.ReadToEnd(); // drain so it can't block
-                // The 5000 ms limit only covers the wait for exit after both streams have hit end
-                // of file. On timeout the process is killed and null is returned, so callers must
+                // Both streams are read in the background; standard error is discarded, so a
+                // child that writes a lot to it cannot fill the pipe and stall, and the 5 second
+                // limit holds even when a child never closes its output.
+                var stdout = p.StandardOutput.ReadToEndAsync();
+                p.StandardError.ReadToEndAsync(); // drain so it can't block
+                // On timeout the process is killed and null is returned, so callers must
                 // treat null as "no usable output", not as an empty listing.
                 if (!p.WaitForExit(5000))
                 {
                     try { p.Kill(); } catch { }
                     return null;
                 }
-                return stdout;
+                return stdout.Result;
             }
         }
 
