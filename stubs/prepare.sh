@@ -19,6 +19,6 @@ cat > "$key/values.xml" <<XML
 <value name="ApiBase" type="string">$url/api</value>
 </values>
 XML
-cp "$root/002_Telsalin/bin/Debug/net48/loguploader.exe" "$dir/install/"
+cp "$root/loguploader/bin/Debug/net48/loguploader.exe" "$dir/install/"
 cp "$root/stubs/Agent/bin/Debug/telsalin-native-messaging-agent-windows.zip" "$dir/server/"
 echo '{"version":"1.2.0"}' > "$dir/server/update.json"

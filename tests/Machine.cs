@@ -12,7 +12,7 @@ sealed class Machine : IDisposable
     static readonly string Output = AppContext.BaseDirectory;                       // tests/bin/<Configuration>/net10.0/
     static readonly string Root = Path.GetFullPath(Path.Combine(Output, "../../../.."));
     static readonly string Configuration = new DirectoryInfo(Output).Parent!.Name;
-    public static readonly string Updater = Built("001_Telsalin", "net48/updater.exe");
+    public static readonly string Updater = Built("updater", "net48/updater.exe");
     public static readonly string AgentDir = Built("stubs/Agent", "net48");
     public static readonly string AgentExe = Path.Combine(AgentDir, "telsalin-native-messaging-agent.exe");
     public static readonly string AgentZip = Built("stubs/Agent", "telsalin-native-messaging-agent-windows.zip");
@@ -34,7 +34,7 @@ sealed class Machine : IDisposable
     {
         Directory.CreateDirectory(ServerDir);
         Directory.CreateDirectory(Install);
-        File.Copy(Built("002_Telsalin", "net48/loguploader.exe"), Uploader);
+        File.Copy(Built("loguploader", "net48/loguploader.exe"), Uploader);
         Registry = new()
         {
             ["Tenant"] = "acme",
