@@ -110,8 +110,8 @@ namespace Telsalin
                 // ---------------------------------------------------------
                 // Upload: proxy-aware, with direct fallback on failure
                 // ---------------------------------------------------------
-                bool hasOverride;
-                IWebProxy resolvedProxy = ResolveProxy(cliProxy, out hasOverride);
+                bool usedProxy;
+                IWebProxy resolvedProxy = ResolveProxy(cliProxy, out usedProxy);
 
                 int ok = 0, failed = 0;
                 UploadBatch(resolvedProxy, files, tenantId, systemId, evt, out ok, out failed);
@@ -120,7 +120,7 @@ namespace Telsalin
                 // failed. A partial failure (for example 3 ok and 1 failed) is never retried, and
                 // neither is a batch that was already direct. The retry overwrites ok and failed,
                 // so the final log line reflects only the second pass.
-                if (failed > 0 && ok == 0 && hasOverride)
+                if (failed > 0 && ok == 0 && usedProxy)
                 {
                     LogWarn($"All {failed} upload(s) failed via proxy; retrying on a direct connection.");
                     UploadBatch(null, files, tenantId, systemId, evt, out ok, out failed);
