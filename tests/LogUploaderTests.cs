@@ -2,7 +2,7 @@ namespace Telsalin.Tests;
 
 public class LogUploaderTests
 {
-    // L1 to L3, L5: --tenant wins over HKLM Tenant; the snapshot is appended to the event's log,
+    // --tenant wins over HKLM Tenant; the snapshot is appended to the event's log,
     // and every Log\*.log is uploaded in order.
     [Fact]
     public void WritesTheSnapshotAndUploadsEveryLog()
@@ -57,7 +57,7 @@ public class LogUploaderTests
         Assert.Contains("Done. uploaded=0  failed=1", log);
     }
 
-    // L4: every proxy here bypasses 127.0.0.1, so the log API is a dotted host that does not
+    // Every proxy here bypasses 127.0.0.1, so the log API is a dotted host that does not
     // resolve and the proxy a closed local port: the whole batch is sent again direct.
     [Theory]
     [InlineData("cmdline", "Proxy override (cmdline): PROXY")]

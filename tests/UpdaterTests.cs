@@ -4,7 +4,7 @@ namespace Telsalin.Tests;
 
 public class UpdaterTests
 {
-    // U1 to U5: a first install over a manifest that names no file, handed over to the log
+    // A first install over a manifest that names no file, handed over to the log
     // uploader, which finds the tenant in HKLM and uploads the updater's log with its snapshot.
     [Fact]
     public void InstallsTheAgentAndHandsOverToTheLogUploader()
@@ -29,7 +29,7 @@ public class UpdaterTests
                        m.Uploaded("acme", "update_Telsalin_Update.log"));
     }
 
-    // U1: versions are padded to three parts, so "1.2" is not newer than the agent's 1.2.0.
+    // Versions are padded to three parts, so "1.2" is not newer than the agent's 1.2.0.
     [Fact]
     public void ARemoteVersionThatIsNotNewerDownloadsNothing()
     {
@@ -87,7 +87,7 @@ public class UpdaterTests
         Assert.Empty(Directory.GetDirectories(m.Install, "temp_extract_*"));
     }
 
-    // U2: the agent that answers 1.0.0 is moved aside and removed with the other older agent and
+    // The agent that answers 1.0.0 is moved aside and removed with the other older agent and
     // backup_old\; the ZIP holds one top folder.
     [Fact]
     [System.Runtime.Versioning.UnsupportedOSPlatform("windows")]
@@ -109,7 +109,7 @@ public class UpdaterTests
         Assert.Contains("telsalin-native-messaging-agent-1.2.0.exe\"", File.ReadAllText(m.Manifest));
     }
 
-    // U3: every proxy here bypasses 127.0.0.1, so the update server is a dotted host that does not
+    // Every proxy here bypasses 127.0.0.1, so the update server is a dotted host that does not
     // resolve and the proxy a closed local port: the attempt through it fails and is retried direct.
     [Theory]
     [InlineData("cmdline", "-proxy", "PROXY")]
@@ -143,7 +143,7 @@ public class UpdaterTests
         Assert.DoesNotContain("via proxy", log);
     }
 
-    // U3, U4: the proxy from the command line is handed on to the log uploader.
+    // The proxy from the command line is handed on to the log uploader.
     [Fact]
     public void TheCommandLineProxyIsHandedOnToTheLogUploader()
     {
