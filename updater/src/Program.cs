@@ -76,13 +76,13 @@ namespace Telsalin
                 }
                 Log("OS: Windows  Architecture: 64");
 
-                // ---------- 1. Fetch update.json ----------
+                // ---------- Fetch update.json ----------
                 string remoteVersion = FetchRemoteVersion();
                 if (remoteVersion == null)
                     return 0;   // failures logged inside helpers
                 Log("Latest version: " + remoteVersion);
 
-                // ---------- 2. Read local version ----------
+                // ---------- Read local version ----------
                 string localVersion = ReadLocalVersion();
                 Log("Local version: " + localVersion);
 
@@ -93,14 +93,14 @@ namespace Telsalin
                 }
                 Log(string.Format("Update available: {0} -> {1}", localVersion, remoteVersion));
 
-                // ---------- 3. Stop the running agent ----------
+                // ---------- Stop the running agent ----------
                 StopRunningAgents();
 
                 // Pre-rename the current agent EXE so the new one doesn't conflict.
                 string currentAgent;
                 string backup = PreRenameRunningAgent(out currentAgent);
 
-                // ---------- 4. Download ZIP ----------
+                // ---------- Download ZIP ----------
                 string zipPath = DownloadAgentZip(remoteVersion);
                 if (zipPath == null)
                 {
@@ -108,7 +108,7 @@ namespace Telsalin
                     return 0;
                 }
 
-                // ---------- 5+6+7. Extract, stage, remove temp ----------
+                // ---------- Extract, stage, remove temp ----------
                 string newAgentPath = ExtractAndStage(zipPath, remoteVersion);
                 SafeDelete(zipPath);
                 if (newAgentPath == null)
@@ -117,13 +117,13 @@ namespace Telsalin
                     return 0;
                 }
 
-                // ---------- 8. Write native messaging manifest ----------
+                // ---------- Write native messaging manifest ----------
                 WriteManifest(newAgentPath);
 
-                // ---------- 9. Cleanup backups / legacy artifacts ----------
+                // ---------- Cleanup backups / legacy artifacts ----------
                 CleanupOldAgents(newAgentPath);
 
-                // ---------- 10. Write local update.json ----------
+                // ---------- Write local update.json ----------
                 WriteLocalUpdateJson(remoteVersion);
 
                 Log("Update completed. Installed version: " + remoteVersion);
